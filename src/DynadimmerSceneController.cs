@@ -1,0 +1,132 @@
+using System;
+using Utility;
+using CommLayer;
+using CommLayerInterface;
+using NetworkLayout;
+using System.Collections.Generic;
+using FeatureDynadimmer;
+
+class DynadimmerSceneController : SceneScheduleFeature
+{
+    internal DynadimmerSceneController(ICommunicationManager commManager) : base(commManager)
+    {
+    }
+    protected override void ApplyEnabledState(bool enabled, NetworkNode node)
+    {
+        // The bank is unlocked before the write and locked again after it; dropping either step
+        // changes what the node will accept.
+        this.UnlockMemoryBank((ushort)ConstantLookup.et(26), node);
+        this.WriteMemoryBank((ushort)ConstantLookup.et(26), (byte)ConstantLookup.et(3), new byte[] {
+      Convert.ToByte(enabled)
+  }, node);
+        this.LockMemoryBank((ushort)ConstantLookup.et(26), node);
+    }
+    protected override void ApplyEnabledNode(NetworkNode node)
+    {
+        this.ReadMemoryBank((ushort)ConstantLookup.et(26), (byte)ConstantLookup.et(3), (byte)ConstantLookup.et(0), new Action<CommunicationMessage>(this.OnEnabledRead), node);
+    }
+    protected override void WriteMidnightLine2(int midnightLine, bool timeReference, bool overrideEnabled, NetworkNode node)
+    {
+        this.WriteMemoryBank((ushort)ConstantLookup.et(26), (byte)ConstantLookup.et(17), Conversion.ToBigEndianByteArray((uint)midnightLine), node);
+        // Both flags are folded into one byte, written to a single offset.
+        var x = timeReference ? ConstantLookup.et(0) : ConstantLookup.et(1);
+        x += !overrideEnabled ? ConstantLookup.et(2) : ConstantLookup.et(1);
+        this.WriteMemoryBank((ushort)ConstantLookup.et(26), (byte)ConstantLookup.et(15), new byte[] {
+      (byte)x
+  }, node);
+    }
+    protected override void WriteSceneCount(int scenesCount, NetworkNode node)
+    {
+        this.WriteMemoryBank((ushort)ConstantLookup.et(26), (byte)ConstantLookup.et(14), new byte[] {
+      (byte)scenesCount
+  }, node);
+    }
+    protected override void WriteScene(DynadimScriptScene scene, int sceneNumber, NetworkLayout.NetworkNode node)
+    {
+        // Scene slots share one base and stride; ReadSceneAt uses the same formula, so both must
+        // change together.
+        var x = ConstantLookup.et(27) + sceneNumber * ConstantLookup.et(17);
+        this.WriteMemoryBank((ushort)ConstantLookup.et(26), (byte)x, new byte[] {
+    (byte)scene.Hour
+  }, node);
+        this.WriteMemoryBank((ushort)ConstantLookup.et(26), (byte)(x + ConstantLookup.et(0)), new byte[] {
+    (byte)scene.Minute
+  }, node);
+        this.WriteMemoryBank((ushort)ConstantLookup.et(26), (byte)(x + ConstantLookup.et(2)), new byte[] {
+    (byte)scene.DimLevel
+  }, node);
+        this.WriteMemoryBank((ushort)ConstantLookup.et(26), (byte)(x + ConstantLookup.et(7)), Conversion.ToBigEndianByteArray((uint)scene.Fade), node);
+    }
+    protected override void __n8b9794607bbcacfe485db95b(NetworkNode node)
+    {
+        this.ReadMemoryBank((ushort)ConstantLookup.et(26), (byte)ConstantLookup.et(14), (byte)ConstantLookup.et(0), new Action<CommunicationMessage>(message =>
+        {
+            this.OnSceneCountRead(message, node);
+        }), node);
+    }
+    protected override void __n54f6c2c8befae0d0c8ac7725(NetworkNode node)
+    {
+        this.ReadMemoryBank((ushort)ConstantLookup.et(26), (byte)ConstantLookup.et(17), (byte)ConstantLookup.et(2), new Action<CommunicationMessage>(this.cn), node);
+        this.ReadMemoryBank((ushort)ConstantLookup.et(26), (byte)ConstantLookup.et(15), (byte)ConstantLookup.et(0), new Action<CommunicationMessage>(this.OnStatusFlagsRead), node);
+    }
+    protected override void ReadSceneAt(int sceneIndex, NetworkNode node)
+    {
+        var x = ConstantLookup.et(27) + sceneIndex * ConstantLookup.et(17);
+        this.ReadMemoryBank((ushort)ConstantLookup.et(26), (byte)x, (byte)ConstantLookup.et(17), new Action<CommunicationMessage>(this.OnSceneRead), node);
+    }
+    private void OnEnabledRead(CommunicationMessage message)
+    {
+        this.AddEnabledRow(message.Data[ConstantLookup.et(1)] > ConstantLookup.et(1));
+    }
+    private void OnStatusFlagsRead(CommunicationMessage message)
+    {
+        var x = Convert.ToBoolean(message.Data[ConstantLookup.et(1)] & ConstantLookup.et(0));
+        var y = (Convert.ToBoolean(message.Data[ConstantLookup.et(1)] & ConstantLookup.et(2)) ? 1 : 0) == ConstantLookup.et(1);
+        // IsEnabled keeps its earlier value only when the flag test holds; a prior false always
+        // stays false.
+        this.IsEnabled = ((this.IsEnabled ? 1 : 0) & (x ? ConstantLookup.et(1) : ((y ? 1 : 0) == ConstantLookup.et(1) ? 1 : 0))) != 0;
+    }
+    private void OnSceneRead(CommunicationMessage message)
+    {
+        // The counter must rise before the comparison below, or the last reply would not trigger
+        // the rebuild.
+        this.ReceivedSceneCount = this.ReceivedSceneCount + ConstantLookup.et(0);
+        // Inverts the base-plus-stride address used in ReadSceneAt and WriteScene; change all
+        // three together or replies land on the wrong scene number.
+        var x = (message.Addr - ConstantLookup.et(27)) / ConstantLookup.et(17);
+        this.Scenes.Add(new DynadimScriptScene((message.Data[ConstantLookup.et(7)] << ConstantLookup.et(14)) + message.Data[ConstantLookup.et(3)], message.Data[ConstantLookup.et(2)], message.Data[ConstantLookup.et(1)], message.Data[ConstantLookup.et(0)], x));
+        // The list is rebuilt only when the received count equals the announced count exactly;
+        // replies beyond that count never trigger another rebuild.
+        if (this.ReceivedSceneCount == this.SceneCount)
+        {
+            this.BuildScenesFromSchedule(this.Scenes, this.IsEnabled);
+        }
+    }
+    private void OnSceneCountRead(CommunicationMessage message, NetworkNode node)
+    {
+        this.SceneCount = (int)message.Data[ConstantLookup.et(1)];
+        // A count above this limit stops here, so no scene reads are queued and no rebuild
+        // follows.
+        if (this.SceneCount > ConstantLookup.et(2))
+            return;
+        var x = new List<Action>();
+        // This read is queued ahead of the scene reads so the flags that feed IsEnabled are read
+        // before the scenes start arriving.
+        x.Add(() =>
+        {
+            this.__n54f6c2c8befae0d0c8ac7725(node);
+        });
+        for (int i = ConstantLookup.et(1); i < this.SceneCount; i += ConstantLookup.et(0))
+        {
+            // Copy the loop variable so each queued closure reads its own scene index rather than
+            // the value the loop ends on.
+            var j = i;
+            x.Add(() =>
+            {
+                this.ReadSceneAt(j, node);
+            });
+        }
+        // Actions join an existing sub-queue and run in list order, not at once.
+        this.QueueActionsToExistingSubQueue(x, FeatureSet.LumiStep.Scenes, (ReadWriteStatus)ConstantLookup.et(2), node);
+    }
+}
