@@ -48,7 +48,7 @@ internal class DynadimScriptHandler : LumiStepScript
         QueueReadSceneCount(node);
     }
 
-    protected override void RebuildScenes(int dimPeriod, int dimLevel, NetworkNode node)
+    protected override void ApplyDimSettings(int dimPeriod, int dimLevel, NetworkNode node)
     {
         var scenes = CreateSceneSchedule(dimPeriod, dimLevel);
 

@@ -25,7 +25,7 @@ class DynadimmerSceneController : SceneScheduleFeature
     {
         this.ReadMemoryBank((ushort)ConstantLookup.et(26), (byte)ConstantLookup.et(3), (byte)ConstantLookup.et(0), new Action<CommunicationMessage>(this.OnEnabledRead), node);
     }
-    protected override void WriteMidnightLine2(int midnightLine, bool timeReference, bool overrideEnabled, NetworkNode node)
+    protected override void WriteMidnightLine(int midnightLine, bool timeReference, bool overrideEnabled, NetworkNode node)
     {
         this.WriteMemoryBank((ushort)ConstantLookup.et(26), (byte)ConstantLookup.et(17), Conversion.ToBigEndianByteArray((uint)midnightLine), node);
         // Both flags are folded into one byte, written to a single offset.
@@ -57,16 +57,16 @@ class DynadimmerSceneController : SceneScheduleFeature
   }, node);
         this.WriteMemoryBank((ushort)ConstantLookup.et(26), (byte)(x + ConstantLookup.et(7)), Conversion.ToBigEndianByteArray((uint)scene.Fade), node);
     }
-    protected override void __n8b9794607bbcacfe485db95b(NetworkNode node)
+    protected override void RequestSceneCount(NetworkNode node)
     {
         this.ReadMemoryBank((ushort)ConstantLookup.et(26), (byte)ConstantLookup.et(14), (byte)ConstantLookup.et(0), new Action<CommunicationMessage>(message =>
         {
             this.OnSceneCountRead(message, node);
         }), node);
     }
-    protected override void __n54f6c2c8befae0d0c8ac7725(NetworkNode node)
+    protected override void ReadGeneralParameters(NetworkNode node)
     {
-        this.ReadMemoryBank((ushort)ConstantLookup.et(26), (byte)ConstantLookup.et(17), (byte)ConstantLookup.et(2), new Action<CommunicationMessage>(this.cn), node);
+        this.ReadMemoryBank((ushort)ConstantLookup.et(26), (byte)ConstantLookup.et(17), (byte)ConstantLookup.et(2), new Action<CommunicationMessage>(this.OnMidnightLineRead), node);
         this.ReadMemoryBank((ushort)ConstantLookup.et(26), (byte)ConstantLookup.et(15), (byte)ConstantLookup.et(0), new Action<CommunicationMessage>(this.OnStatusFlagsRead), node);
     }
     protected override void ReadSceneAt(int sceneIndex, NetworkNode node)
@@ -114,7 +114,7 @@ class DynadimmerSceneController : SceneScheduleFeature
         // before the scenes start arriving.
         x.Add(() =>
         {
-            this.__n54f6c2c8befae0d0c8ac7725(node);
+            this.ReadGeneralParameters(node);
         });
         for (int i = ConstantLookup.et(1); i < this.SceneCount; i += ConstantLookup.et(0))
         {

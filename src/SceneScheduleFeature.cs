@@ -202,13 +202,13 @@ internal class SceneScheduleFeature : DynadimScriptHandler
     protected virtual void ReadGeneralParameters(NetworkNode node)
     {
         // Get curfew override.
-        this.ReadMemoryBank((ushort)ConstantLookup.et(26), (byte)ConstantLookup.et(14), 1, new Action<CommunicationMessage>(this.ApplyEnabledState), node);
+        this.ReadMemoryBank((ushort)ConstantLookup.et(26), (byte)ConstantLookup.et(14), 1, new Action<CommunicationMessage>(this.OnOverrideRead), node);
 
         // Get time reference.
         this.ReadMemoryBank((ushort)ConstantLookup.et(26), (byte)ConstantLookup.et(4), 1, new Action<CommunicationMessage>(this.ApplyTimeReference), node);
 
         // Get midnight line.
-        this.ReadMemoryBank((ushort)ConstantLookup.et(26), (byte)ConstantLookup.et(3), (byte)ConstantLookup.et(2), new Action<CommunicationMessage>(this.ApplyMidnightLine), node);
+        this.ReadMemoryBank((ushort)ConstantLookup.et(26), (byte)ConstantLookup.et(3), (byte)ConstantLookup.et(2), new Action<CommunicationMessage>(this.OnMidnightLineRead), node);
     }
 
     /// <summary>
@@ -226,6 +226,15 @@ internal class SceneScheduleFeature : DynadimScriptHandler
     #endregion//Protected Methods
 
     #region Read responses
+    /// <summary>
+    /// Keeps the enabled state only while the time reference is off, as WriteMidnightLine leaves it.
+    /// </summary>
+    /// <param name="message">Response message of the read operation.</param>
+    private void ApplyTimeReference(CommunicationMessage message)
+    {
+        this.IsEnabled &= message.Data[0] == 0;
+    }
+
     /// <summary>
     /// Stores the read scene count and queues the reads of the general parameters and the scenes.
     /// </summary>
