@@ -101,8 +101,8 @@ internal class LumiStepDataHandler : FeatureDataHandlerBase, IFileDataHandler
         }
         if (allowSaving)
         {
-            // The enabled item is written only when the model supports enabling, yet loading
-            // requires it, so a file saved from such a model cannot be loaded back.
+            // The enabled item is written only when the model supports enabling; loading asks for
+            // it on the same terms.
             if (base.Model.HasEnabled)
             {
                 System.Data.DataTable dataTable = new System.Data.DataTable(FeatureSet.LumiStep.Enabled);
@@ -144,9 +144,9 @@ internal class LumiStepDataHandler : FeatureDataHandlerBase, IFileDataHandler
 
     public FeatureViewModel SetFeatureData(FeatureData data, bool allowLoadingEnabled, bool allowLoadingConfiguration)
     {
-        // All three items must be present even when only one group is loaded, so a file lacking
-        // the enabled item is rejected even if only configuration is requested.
-        if (!data.ItemData.ContainsKey(FeatureSet.LumiStep.Enabled) || !data.ItemData.ContainsKey(FeatureSet.LumiStep.DimPeriod) || !data.ItemData.ContainsKey(FeatureSet.LumiStep.DimLevel))
+        // Period and level must be present, and the enabled item too when the model supports
+        // enabling, even when only one group is loaded.
+        if ((base.Model.HasEnabled && !data.ItemData.ContainsKey(FeatureSet.LumiStep.Enabled)) || !data.ItemData.ContainsKey(FeatureSet.LumiStep.DimPeriod) || !data.ItemData.ContainsKey(FeatureSet.LumiStep.DimLevel))
         {
             String text2 = string.Format(FeatureGenericStrings.DataHandler_Error_WhileLoadingFeatureValues, base.FeatureId);
             base.InvokeErrorMessage(text2, null);
@@ -155,7 +155,7 @@ internal class LumiStepDataHandler : FeatureDataHandlerBase, IFileDataHandler
         // Loads go into a clone so a failed cast or missing row leaves the live model untouched;
         // the caller receives the clone.
         LumiStepViewModelData lumiStepViewModelData = (LumiStepViewModelData)base.Model.Clone();
-        if (allowLoadingEnabled)
+        if (allowLoadingEnabled && base.Model.HasEnabled)
         {
             System.Data.DataTable dataTable = data.ItemData[FeatureSet.LumiStep.Enabled].FeatureData;
             LoadEnabled(dataTable, (FeatureViewModel)lumiStepViewModelData);
