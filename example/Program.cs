@@ -8,8 +8,9 @@ using FeatureLumiStep;
 using NetworkLayout;
 using Utility;
 
-var scriptIds = new[] { "dynadim", "schedule", "controller" };
-var device = Array.IndexOf(scriptIds, args.Length >= 4 ? args[0] : null);
+var devices = new[] { "dynadim", "schedule", "controller" };
+var scriptIds = new[] { LiteralResolver.eq(36908), LiteralResolver.eq(36923), LiteralResolver.eq(36938) };
+var device = Array.IndexOf(devices, args.Length >= 4 ? args[0] : null);
 if (device < 0)
 {
     Console.WriteLine("usage: <dynadim|schedule|controller> <period> <level> <on|off> [device-image]");
@@ -27,7 +28,7 @@ IFeaturePlugin plugin = new FeatureLumiStep.FeatureLumiStep();
 var model = (LumiStepViewModelData)plugin.GetViewModel(1);
 plugin.InitializeViewModel(new SimulatedDriverProperties(true), model, node);
 var handler = plugin.GetDataHandler(model);
-handler.Script = plugin.GetScript(LiteralResolver.eq(36908 + 15 * device), bus);
+handler.Script = plugin.GetScript(scriptIds[device], bus);
 handler.ReadNode = node;
 handler.WriteNode = node;
 handler.ErrorMessage += (message, exception) => Console.WriteLine("error: " + message);

@@ -25,9 +25,11 @@ public class LumiStepTests
         public readonly List<string> Errors = new List<string>();
         public readonly LumiStepViewModelData Model;
         public readonly FeatureDataHandlerBase Handler;
+        private readonly int script;
 
         public Host(int script, bool hasEnableSwitch = true)
         {
+            this.script = script;
             IFeaturePlugin plugin = new FeatureLumiStep.FeatureLumiStep();
             this.Model = (LumiStepViewModelData)plugin.GetViewModel(1);
             plugin.InitializeViewModel(new SimulatedDriverProperties(hasEnableSwitch), this.Model, this.Node);
@@ -52,11 +54,18 @@ public class LumiStepTests
         }
 
         /// <summary>
-        /// A dynadim driver holding a schedule of 8 hours at level 40, its settings as the
-        /// schedule needs them; the scene window answers with the two records in turn, later hour first.
+        /// Gives the driver a schedule of 8 hours at level 40. A dynadim driver gets it loaded with
+        /// its settings as the schedule needs them, the scene window answering with the two
+        /// records in turn, later hour first; the others get it written.
         /// </summary>
-        public void LoadDynadimSchedule(byte hour = 8, byte minute = 0)
+        public void HoldSchedule(byte hour = 8, byte minute = 0)
         {
+            if (this.script != Dynadim)
+            {
+                this.WriteConfiguration(8, 40);
+                return;
+            }
+
             this.Bank(202)[3] = 1;
             this.Bank(202)[7] = 2;
             this.Bus.AddRecord(this.Node, 202, 8, new byte[] { 1, hour, minute, 39, 16, 0, 0 });
@@ -150,19 +159,10 @@ public class LumiStepTests
     public void ReadConfigurationGivesTheScheduleAndFlagsSettingsThatBreakIt(int script, int offset, byte value, bool recoverable)
     {
         var host = new Host(script);
-        if (script == Dynadim)
-        {
-            host.LoadDynadimSchedule();
-        }
-        else
-        {
-            host.WriteConfiguration(8, 40);
-        }
-
-        var bank = script == Dynadim ? 202 : 204;
+        host.HoldSchedule();
         if (offset >= 0)
         {
-            host.Bank(bank)[offset] = value;
+            host.Bank(script == Dynadim ? 202 : 204)[offset] = value;
         }
 
         host.Handler.ReadConfiguration();
@@ -281,7 +281,7 @@ public class LumiStepTests
     public void DynadimSkipsAnUnusedSceneRecordYetCountsIt(byte hour, byte minute)
     {
         var host = new Host(Dynadim);
-        host.LoadDynadimSchedule(hour, minute);
+        host.HoldSchedule(hour, minute);
 
         host.Handler.ReadConfiguration();
 
@@ -295,15 +295,7 @@ public class LumiStepTests
     public void ScenesAreReadOnlyForAStoredCountTheDeviceAccepts(int script, int bank, int countOffset, byte count, bool read)
     {
         var host = new Host(script);
-        if (script == Dynadim)
-        {
-            host.LoadDynadimSchedule();
-        }
-        else
-        {
-            host.WriteConfiguration(8, 40);
-        }
-
+        host.HoldSchedule();
         host.Bank(bank)[countOffset] = count;
         host.Handler.ReadConfiguration();
 

@@ -62,17 +62,11 @@ namespace FeatureLumiStep
         /// <summary>
         /// The supported dim periods in hours, each with its label.
         /// </summary>
-        public static Dictionary<int, string> Configurations
+        public static Dictionary<int, string> Configurations { get; } = new Dictionary<int, string>
         {
-            get
-            {
-                return new Dictionary<int, string>
-                {
-                    { ConstantLookup.et(4), "6 h" },
-                    { ConstantLookup.et(11), "8 h" },
-                };
-            }
-        }
+            { ConstantLookup.et(4), "6 h" },
+            { ConstantLookup.et(11), "8 h" },
+        };
     }
 
     public static class Strings
