@@ -180,7 +180,7 @@ internal class DynadimScriptHandler : LumiStepScript
     private void WriteOverride(bool overrideEnabled, NetworkNode node)
     {
         var data = new byte[1];
-        data[0] = (byte)(overrideEnabled ? 0x00 : 0x01);
+        data[0] = (byte)(overrideEnabled ? 0x01 : 0x00);
 
         WriteCommandEntry((ushort)ConstantLookup.et(13), (byte)ConstantLookup.et(21), data, node, true);
     }

@@ -178,7 +178,7 @@ public class LumiStepTests
         host.WriteConfiguration(6, 30);
 
         Assert.Equal(
-            new[] { "2:1", "3:0", "4:0 0", "5:0 0 11 184 0 0 0", "5:0 0 39 16 0 6 1" },
+            new[] { "2:0", "3:0", "4:0 0", "5:0 0 11 184 0 0 0", "5:0 0 39 16 0 6 1" },
             host.Bus.CommandEntries.Select(x => x.Command + ":" + string.Join(" ", x.Data)));
     }
 
