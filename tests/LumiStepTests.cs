@@ -245,7 +245,8 @@ public class LumiStepTests
         Assert.Equal((6, true, true), (host.Model.DimPeriod.Value, host.Model.FeatureEnabled, host.Model.IsValid));
 
         data.ItemData.Remove("Enabled");
-        Assert.Null(host.File.SetFeatureData(data, false, true));
+        Assert.Equal(7, ((LumiStepViewModelData)host.File.SetFeatureData(data, false, true)).DimPeriod.Value);
+        Assert.Null(host.File.SetFeatureData(data, true, true));
         Assert.Single(host.Errors);
     }
 

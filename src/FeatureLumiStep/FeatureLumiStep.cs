@@ -144,9 +144,9 @@ internal class LumiStepDataHandler : FeatureDataHandlerBase, IFileDataHandler
 
     public FeatureViewModel SetFeatureData(FeatureData data, bool allowLoadingEnabled, bool allowLoadingConfiguration)
     {
-        // Period and level must be present, and the enabled item too when the model supports
-        // enabling, even when only one group is loaded.
-        if ((base.Model.HasEnabled && !data.ItemData.ContainsKey(FeatureSet.LumiStep.Enabled)) || !data.ItemData.ContainsKey(FeatureSet.LumiStep.DimPeriod) || !data.ItemData.ContainsKey(FeatureSet.LumiStep.DimLevel))
+        // Period and level must be present, and the enabled item too when it is to be loaded into a
+        // model that supports enabling.
+        if ((allowLoadingEnabled && base.Model.HasEnabled && !data.ItemData.ContainsKey(FeatureSet.LumiStep.Enabled)) || !data.ItemData.ContainsKey(FeatureSet.LumiStep.DimPeriod) || !data.ItemData.ContainsKey(FeatureSet.LumiStep.DimLevel))
         {
             String text2 = string.Format(FeatureGenericStrings.DataHandler_Error_WhileLoadingFeatureValues, base.FeatureId);
             base.InvokeErrorMessage(text2, null);
