@@ -27,7 +27,7 @@ class DynadimmerSceneController : SceneScheduleFeature
     }
     protected override void WriteMidnightLine(int midnightLine, bool timeReference, bool overrideEnabled, NetworkNode node)
     {
-        this.WriteMemoryBank((ushort)ConstantLookup.et(26), (byte)ConstantLookup.et(17), Conversion.ToBigEndianByteArray((uint)midnightLine), node);
+        this.WriteMemoryBank((ushort)ConstantLookup.et(26), (byte)ConstantLookup.et(17), Conversion.ToBigEndianByteArray((ushort)midnightLine), node);
         // Both flags are folded into one byte, written to a single offset.
         var x = timeReference ? ConstantLookup.et(0) : ConstantLookup.et(1);
         x += !overrideEnabled ? ConstantLookup.et(2) : ConstantLookup.et(1);
@@ -55,7 +55,7 @@ class DynadimmerSceneController : SceneScheduleFeature
         this.WriteMemoryBank((ushort)ConstantLookup.et(26), (byte)(x + ConstantLookup.et(2)), new byte[] {
     (byte)scene.DimLevel
   }, node);
-        this.WriteMemoryBank((ushort)ConstantLookup.et(26), (byte)(x + ConstantLookup.et(7)), Conversion.ToBigEndianByteArray((uint)scene.Fade), node);
+        this.WriteMemoryBank((ushort)ConstantLookup.et(26), (byte)(x + ConstantLookup.et(7)), Conversion.ToBigEndianByteArray((ushort)scene.Fade), node);
     }
     protected override void RequestSceneCount(NetworkNode node)
     {

@@ -182,7 +182,7 @@ internal class SceneScheduleFeature : DynadimScriptHandler
         this.WriteMemoryBank((ushort)ConstantLookup.et(26), (byte)(address + ConstantLookup.et(2)), new byte[1] { (byte)scene.DimLevel }, node);
 
         // Update scene fade.
-        this.WriteMemoryBank((ushort)ConstantLookup.et(26), (byte)(address + ConstantLookup.et(7)), Conversion.ToBigEndianByteArray((uint)scene.Fade), node);
+        this.WriteMemoryBank((ushort)ConstantLookup.et(26), (byte)(address + ConstantLookup.et(7)), Conversion.ToBigEndianByteArray((ushort)scene.Fade), node);
     }
 
     /// <summary>

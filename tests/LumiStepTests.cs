@@ -188,11 +188,14 @@ public class LumiStepTests
     public void WriteConfigurationWritesTheScenesIntoTheBankByHourAndLocksIt(int script, int countOffset, int firstSlot)
     {
         var host = new Host(script);
+        host.Bank(204)[firstSlot + 10] = 7;
+        host.Bank(204)[firstSlot + 11] = 7;
 
         host.WriteConfiguration(6, 30);
 
         var bank = host.Bank(204);
         Assert.Equal(2, bank[countOffset]);
+        Assert.Equal(new byte[] { 7, 7 }, bank.Skip(firstSlot + 10).Take(2));
         Assert.Equal(new byte[] { 0, 0, 30, 6, 0, 100 }, bank.Skip(firstSlot).Take(3).Concat(bank.Skip(firstSlot + 5).Take(3)));
         Assert.NotEqual(0x55, bank[2]);
         Assert.Empty(host.Errors);

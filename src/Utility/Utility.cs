@@ -68,16 +68,6 @@ namespace Utility
             BinaryPrimitives.WriteUInt16BigEndian(bytes, value);
             return bytes;
         }
-
-        /// <summary>
-        /// Four bytes, high byte first.
-        /// </summary>
-        public static byte[] ToBigEndianByteArray(uint value)
-        {
-            var bytes = new byte[4];
-            BinaryPrimitives.WriteUInt32BigEndian(bytes, value);
-            return bytes;
-        }
     }
 
     /// <summary>
