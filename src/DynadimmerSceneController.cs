@@ -29,10 +29,10 @@ class DynadimmerSceneController : SceneScheduleFeature
     {
         this.WriteMemoryBank((ushort)ConstantLookup.et(26), (byte)ConstantLookup.et(17), Conversion.ToBigEndianByteArray((ushort)midnightLine), node);
         // Both flags are folded into one byte, written to a single offset.
-        var x = timeReference ? ConstantLookup.et(0) : ConstantLookup.et(1);
-        x += !overrideEnabled ? ConstantLookup.et(2) : ConstantLookup.et(1);
+        var flags = timeReference ? ConstantLookup.et(0) : ConstantLookup.et(1);
+        flags += !overrideEnabled ? ConstantLookup.et(2) : ConstantLookup.et(1);
         this.WriteMemoryBank((ushort)ConstantLookup.et(26), (byte)ConstantLookup.et(15), new byte[] {
-      (byte)x
+      (byte)flags
   }, node);
     }
     protected override void WriteSceneCount(int scenesCount, NetworkNode node)
@@ -45,17 +45,17 @@ class DynadimmerSceneController : SceneScheduleFeature
     {
         // Scene slots share one base and stride; ReadSceneAt uses the same formula, so both must
         // change together.
-        var x = ConstantLookup.et(27) + sceneNumber * ConstantLookup.et(17);
-        this.WriteMemoryBank((ushort)ConstantLookup.et(26), (byte)x, new byte[] {
+        var address = ConstantLookup.et(27) + sceneNumber * ConstantLookup.et(17);
+        this.WriteMemoryBank((ushort)ConstantLookup.et(26), (byte)address, new byte[] {
     (byte)scene.Hour
   }, node);
-        this.WriteMemoryBank((ushort)ConstantLookup.et(26), (byte)(x + ConstantLookup.et(0)), new byte[] {
+        this.WriteMemoryBank((ushort)ConstantLookup.et(26), (byte)(address + ConstantLookup.et(0)), new byte[] {
     (byte)scene.Minute
   }, node);
-        this.WriteMemoryBank((ushort)ConstantLookup.et(26), (byte)(x + ConstantLookup.et(2)), new byte[] {
+        this.WriteMemoryBank((ushort)ConstantLookup.et(26), (byte)(address + ConstantLookup.et(2)), new byte[] {
     (byte)scene.DimLevel
   }, node);
-        this.WriteMemoryBank((ushort)ConstantLookup.et(26), (byte)(x + ConstantLookup.et(7)), Conversion.ToBigEndianByteArray((ushort)scene.Fade), node);
+        this.WriteMemoryBank((ushort)ConstantLookup.et(26), (byte)(address + ConstantLookup.et(7)), Conversion.ToBigEndianByteArray((ushort)scene.Fade), node);
     }
     protected override void RequestSceneCount(NetworkNode node)
     {
@@ -71,8 +71,8 @@ class DynadimmerSceneController : SceneScheduleFeature
     }
     protected override void ReadSceneAt(int sceneIndex, NetworkNode node)
     {
-        var x = ConstantLookup.et(27) + sceneIndex * ConstantLookup.et(17);
-        this.ReadMemoryBank((ushort)ConstantLookup.et(26), (byte)x, (byte)ConstantLookup.et(17), new Action<CommunicationMessage>(this.OnSceneRead), node);
+        var address = ConstantLookup.et(27) + sceneIndex * ConstantLookup.et(17);
+        this.ReadMemoryBank((ushort)ConstantLookup.et(26), (byte)address, (byte)ConstantLookup.et(17), new Action<CommunicationMessage>(this.OnSceneRead), node);
     }
     private void OnEnabledRead(CommunicationMessage message)
     {
@@ -80,11 +80,11 @@ class DynadimmerSceneController : SceneScheduleFeature
     }
     private void OnStatusFlagsRead(CommunicationMessage message)
     {
-        var x = Convert.ToBoolean(message.Data[ConstantLookup.et(1)] & ConstantLookup.et(0));
-        var y = (Convert.ToBoolean(message.Data[ConstantLookup.et(1)] & ConstantLookup.et(2)) ? 1 : 0) == ConstantLookup.et(1);
+        var timeReference = Convert.ToBoolean(message.Data[ConstantLookup.et(1)] & ConstantLookup.et(0));
+        var overrideEnabled = (Convert.ToBoolean(message.Data[ConstantLookup.et(1)] & ConstantLookup.et(2)) ? 1 : 0) == ConstantLookup.et(1);
         // IsEnabled keeps its earlier value only when the flag test holds; a prior false always
         // stays false.
-        this.IsEnabled = ((this.IsEnabled ? 1 : 0) & (x ? ConstantLookup.et(1) : ((y ? 1 : 0) == ConstantLookup.et(1) ? 1 : 0))) != 0;
+        this.IsEnabled = ((this.IsEnabled ? 1 : 0) & (timeReference ? ConstantLookup.et(1) : ((overrideEnabled ? 1 : 0) == ConstantLookup.et(1) ? 1 : 0))) != 0;
     }
     private void OnSceneRead(CommunicationMessage message)
     {
@@ -93,8 +93,8 @@ class DynadimmerSceneController : SceneScheduleFeature
         this.ReceivedSceneCount = this.ReceivedSceneCount + ConstantLookup.et(0);
         // Inverts the base-plus-stride address used in ReadSceneAt and WriteScene; change all
         // three together or replies land on the wrong scene number.
-        var x = (message.Addr - ConstantLookup.et(27)) / ConstantLookup.et(17);
-        this.Scenes.Add(new DynadimScriptScene((message.Data[ConstantLookup.et(7)] << ConstantLookup.et(14)) + message.Data[ConstantLookup.et(3)], message.Data[ConstantLookup.et(2)], message.Data[ConstantLookup.et(1)], message.Data[ConstantLookup.et(0)], x));
+        var sceneNumber = (message.Addr - ConstantLookup.et(27)) / ConstantLookup.et(17);
+        this.Scenes.Add(new DynadimScriptScene((message.Data[ConstantLookup.et(7)] << ConstantLookup.et(14)) + message.Data[ConstantLookup.et(3)], message.Data[ConstantLookup.et(2)], message.Data[ConstantLookup.et(1)], message.Data[ConstantLookup.et(0)], sceneNumber));
         // The list is rebuilt only when the received count equals the announced count exactly;
         // replies beyond that count never trigger another rebuild.
         if (this.ReceivedSceneCount == this.SceneCount)
@@ -109,10 +109,10 @@ class DynadimmerSceneController : SceneScheduleFeature
         // follows.
         if (this.SceneCount > ConstantLookup.et(2))
             return;
-        var x = new List<Action>();
+        var actions = new List<Action>();
         // This read is queued ahead of the scene reads so the flags that feed IsEnabled are read
         // before the scenes start arriving.
-        x.Add(() =>
+        actions.Add(() =>
         {
             this.ReadGeneralParameters(node);
         });
@@ -120,13 +120,13 @@ class DynadimmerSceneController : SceneScheduleFeature
         {
             // Copy the loop variable so each queued closure reads its own scene index rather than
             // the value the loop ends on.
-            var j = i;
-            x.Add(() =>
+            var sceneIndex = i;
+            actions.Add(() =>
             {
-                this.ReadSceneAt(j, node);
+                this.ReadSceneAt(sceneIndex, node);
             });
         }
         // Actions join an existing sub-queue and run in list order, not at once.
-        this.QueueActionsToExistingSubQueue(x, FeatureSet.LumiStep.Scenes, (ReadWriteStatus)ConstantLookup.et(2), node);
+        this.QueueActionsToExistingSubQueue(actions, FeatureSet.LumiStep.Scenes, (ReadWriteStatus)ConstantLookup.et(2), node);
     }
 }
