@@ -95,8 +95,7 @@ internal class LumiStepDataHandler : FeatureDataHandlerBase, IFileDataHandler
         // message is raised.
         if (!base.Model.IsValid)
         {
-            String text2 = string.Format(FeatureGenericStrings.DataHandler_Error_FeatureDataIsInvalid, base.FeatureId);
-            base.InvokeErrorMessage(text2, null);
+            base.InvokeErrorMessage(string.Format(FeatureGenericStrings.DataHandler_Error_FeatureDataIsInvalid, base.FeatureId), null);
             return featureData;
         }
         if (allowSaving)
@@ -109,21 +108,15 @@ internal class LumiStepDataHandler : FeatureDataHandlerBase, IFileDataHandler
                 FeatureItemData featureItemData2 = new FeatureItemData();
                 featureItemData2.ItemName = FeatureSet.LumiStep.Enabled;
                 dataTable.Columns.Add(FeatureSet.LumiStep.Enabled, typeof(bool));
-                System.Data.DataRowCollection enabledRows = dataTable.Rows;
-                object[] array = new object[1];
-                array[0] = base.Model.FeatureEnabled;
-                enabledRows.Add(array);
+                dataTable.Rows.Add(base.Model.FeatureEnabled);
                 featureItemData2.FeatureData = dataTable;
                 featureData.ItemData.Add(featureItemData2.ItemName, featureItemData2);
             }
             System.Data.DataTable dataTable2 = new System.Data.DataTable(FeatureSet.LumiStep.DimPeriod);
             dataTable2.Columns.Add(FeatureSet.LumiStep.DimPeriod, typeof(int));
-            System.Data.DataRowCollection dimPeriodRows = dataTable2.Rows;
-            object[] array2 = new object[1];
             // Period and level are always written together as single-row, single-column tables
             // named after their item.
-            array2[0] = DataModel.DimPeriod.Value;
-            dimPeriodRows.Add(array2);
+            dataTable2.Rows.Add(DataModel.DimPeriod.Value);
             FeatureItemData featureItemData3 = new FeatureItemData();
             featureItemData3.ItemName = FeatureSet.LumiStep.DimPeriod;
             featureItemData3.FeatureData = dataTable2;
@@ -132,10 +125,7 @@ internal class LumiStepDataHandler : FeatureDataHandlerBase, IFileDataHandler
             featureItemData4.ItemName = FeatureSet.LumiStep.DimLevel;
             System.Data.DataTable dataTable3 = new System.Data.DataTable(FeatureSet.LumiStep.DimLevel);
             dataTable3.Columns.Add(FeatureSet.LumiStep.DimLevel, typeof(int));
-            System.Data.DataRowCollection dimLevelRows = dataTable3.Rows;
-            object[] array3 = new object[1];
-            array3[0] = DataModel.DimLevel.Value;
-            dimLevelRows.Add(array3);
+            dataTable3.Rows.Add(DataModel.DimLevel.Value);
             featureItemData4.FeatureData = dataTable3;
             featureData.ItemData.Add(featureItemData4.ItemName, featureItemData4);
         }
@@ -148,8 +138,7 @@ internal class LumiStepDataHandler : FeatureDataHandlerBase, IFileDataHandler
         // model that supports enabling.
         if ((allowLoadingEnabled && base.Model.HasEnabled && !data.ItemData.ContainsKey(FeatureSet.LumiStep.Enabled)) || !data.ItemData.ContainsKey(FeatureSet.LumiStep.DimPeriod) || !data.ItemData.ContainsKey(FeatureSet.LumiStep.DimLevel))
         {
-            String text2 = string.Format(FeatureGenericStrings.DataHandler_Error_WhileLoadingFeatureValues, base.FeatureId);
-            base.InvokeErrorMessage(text2, null);
+            base.InvokeErrorMessage(string.Format(FeatureGenericStrings.DataHandler_Error_WhileLoadingFeatureValues, base.FeatureId), null);
             return null;
         }
         // Loads go into a clone so a failed cast or missing row leaves the live model untouched;
@@ -158,7 +147,7 @@ internal class LumiStepDataHandler : FeatureDataHandlerBase, IFileDataHandler
         if (allowLoadingEnabled && base.Model.HasEnabled)
         {
             System.Data.DataTable dataTable = data.ItemData[FeatureSet.LumiStep.Enabled].FeatureData;
-            LoadEnabled(dataTable, (FeatureViewModel)lumiStepViewModelData);
+            LoadEnabled(dataTable, lumiStepViewModelData);
         }
         if (allowLoadingConfiguration)
         {
@@ -215,7 +204,7 @@ internal class LumiStepDataHandler : FeatureDataHandlerBase, IFileDataHandler
         if (featureName == FeatureSet.LumiStep.Enabled)
         {
             // Received data goes into the temporary model, not the live one.
-            LoadEnabled(data, (FeatureViewModel)TemporaryDataModel);
+            LoadEnabled(data, TemporaryDataModel);
             return;
         }
         if (featureName == FeatureSet.LumiStep.Scenes)
