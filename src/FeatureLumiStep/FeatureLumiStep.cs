@@ -104,30 +104,30 @@ internal class LumiStepDataHandler : FeatureDataHandlerBase, IFileDataHandler
             // it on the same terms.
             if (base.Model.HasEnabled)
             {
-                System.Data.DataTable dataTable = new System.Data.DataTable(FeatureSet.LumiStep.Enabled);
-                FeatureItemData featureItemData2 = new FeatureItemData();
-                featureItemData2.ItemName = FeatureSet.LumiStep.Enabled;
-                dataTable.Columns.Add(FeatureSet.LumiStep.Enabled, typeof(bool));
-                dataTable.Rows.Add(base.Model.FeatureEnabled);
-                featureItemData2.FeatureData = dataTable;
-                featureData.ItemData.Add(featureItemData2.ItemName, featureItemData2);
+                System.Data.DataTable enabledTable = new System.Data.DataTable(FeatureSet.LumiStep.Enabled);
+                FeatureItemData enabledItem = new FeatureItemData();
+                enabledItem.ItemName = FeatureSet.LumiStep.Enabled;
+                enabledTable.Columns.Add(FeatureSet.LumiStep.Enabled, typeof(bool));
+                enabledTable.Rows.Add(base.Model.FeatureEnabled);
+                enabledItem.FeatureData = enabledTable;
+                featureData.ItemData.Add(enabledItem.ItemName, enabledItem);
             }
-            System.Data.DataTable dataTable2 = new System.Data.DataTable(FeatureSet.LumiStep.DimPeriod);
-            dataTable2.Columns.Add(FeatureSet.LumiStep.DimPeriod, typeof(int));
+            System.Data.DataTable dimPeriodTable = new System.Data.DataTable(FeatureSet.LumiStep.DimPeriod);
+            dimPeriodTable.Columns.Add(FeatureSet.LumiStep.DimPeriod, typeof(int));
             // Period and level are always written together as single-row, single-column tables
             // named after their item.
-            dataTable2.Rows.Add(DataModel.DimPeriod.Value);
-            FeatureItemData featureItemData3 = new FeatureItemData();
-            featureItemData3.ItemName = FeatureSet.LumiStep.DimPeriod;
-            featureItemData3.FeatureData = dataTable2;
-            featureData.ItemData.Add(featureItemData3.ItemName, featureItemData3);
-            FeatureItemData featureItemData4 = new FeatureItemData();
-            featureItemData4.ItemName = FeatureSet.LumiStep.DimLevel;
-            System.Data.DataTable dataTable3 = new System.Data.DataTable(FeatureSet.LumiStep.DimLevel);
-            dataTable3.Columns.Add(FeatureSet.LumiStep.DimLevel, typeof(int));
-            dataTable3.Rows.Add(DataModel.DimLevel.Value);
-            featureItemData4.FeatureData = dataTable3;
-            featureData.ItemData.Add(featureItemData4.ItemName, featureItemData4);
+            dimPeriodTable.Rows.Add(DataModel.DimPeriod.Value);
+            FeatureItemData dimPeriodItem = new FeatureItemData();
+            dimPeriodItem.ItemName = FeatureSet.LumiStep.DimPeriod;
+            dimPeriodItem.FeatureData = dimPeriodTable;
+            featureData.ItemData.Add(dimPeriodItem.ItemName, dimPeriodItem);
+            FeatureItemData dimLevelItem = new FeatureItemData();
+            dimLevelItem.ItemName = FeatureSet.LumiStep.DimLevel;
+            System.Data.DataTable dimLevelTable = new System.Data.DataTable(FeatureSet.LumiStep.DimLevel);
+            dimLevelTable.Columns.Add(FeatureSet.LumiStep.DimLevel, typeof(int));
+            dimLevelTable.Rows.Add(DataModel.DimLevel.Value);
+            dimLevelItem.FeatureData = dimLevelTable;
+            featureData.ItemData.Add(dimLevelItem.ItemName, dimLevelItem);
         }
         return featureData;
     }
@@ -146,17 +146,17 @@ internal class LumiStepDataHandler : FeatureDataHandlerBase, IFileDataHandler
         LumiStepViewModelData lumiStepViewModelData = (LumiStepViewModelData)base.Model.Clone();
         if (allowLoadingEnabled && base.Model.HasEnabled)
         {
-            System.Data.DataTable dataTable = data.ItemData[FeatureSet.LumiStep.Enabled].FeatureData;
-            LoadEnabled(dataTable, lumiStepViewModelData);
+            System.Data.DataTable enabledTable = data.ItemData[FeatureSet.LumiStep.Enabled].FeatureData;
+            LoadEnabled(enabledTable, lumiStepViewModelData);
         }
         if (allowLoadingConfiguration)
         {
-            System.Data.DataTable dataTable2 = data.ItemData[FeatureSet.LumiStep.DimPeriod].FeatureData;
+            System.Data.DataTable dimPeriodTable = data.ItemData[FeatureSet.LumiStep.DimPeriod].FeatureData;
             // Only the first row is read, and the cell must already hold a boxed int, otherwise
             // the cast throws.
-            lumiStepViewModelData.DimPeriod.Value = (int)dataTable2.Rows[0][FeatureSet.LumiStep.DimPeriod];
-            System.Data.DataTable dataTable3 = data.ItemData[FeatureSet.LumiStep.DimLevel].FeatureData;
-            lumiStepViewModelData.DimLevel.Value = (int)dataTable3.Rows[0][FeatureSet.LumiStep.DimLevel];
+            lumiStepViewModelData.DimPeriod.Value = (int)dimPeriodTable.Rows[0][FeatureSet.LumiStep.DimPeriod];
+            System.Data.DataTable dimLevelTable = data.ItemData[FeatureSet.LumiStep.DimLevel].FeatureData;
+            lumiStepViewModelData.DimLevel.Value = (int)dimLevelTable.Rows[0][FeatureSet.LumiStep.DimLevel];
         }
         // Validation runs on the clone whether or not anything was loaded, so the returned model
         // always carries fresh status.
@@ -225,14 +225,14 @@ internal class LumiStepDataHandler : FeatureDataHandlerBase, IFileDataHandler
 
     private void LoadConfiguration(System.Data.DataTable data, LumiStepViewModelData model)
     {
-        bool flag = true;
+        bool readSucceeded = true;
         if (data.Rows.Count > 0)
         {
             model.DimPeriod.Value = (int)data.Rows[0][FeatureSet.LumiStep.DimPeriod];
             model.DimLevel.Value = (int)data.Rows[0][FeatureSet.LumiStep.DimLevel];
             // The third column of the first row reports whether the device read succeeded; a false
             // value marks the read as a recoverable error, while a missing row counts as success.
-            flag = (bool)data.Rows[0][LiteralResolver.eq(36953)];
+            readSucceeded = (bool)data.Rows[0][LiteralResolver.eq(36953)];
         }
         else
         {
@@ -241,7 +241,7 @@ internal class LumiStepDataHandler : FeatureDataHandlerBase, IFileDataHandler
             model.DimPeriod.Value = 0;
             model.DimLevel.Value = 0;
         }
-        base.RecoverableErrorDetectedDuringRead = !flag;
+        base.RecoverableErrorDetectedDuringRead = !readSucceeded;
     }
 }
 
@@ -256,8 +256,8 @@ namespace FeatureLumiStep
             LumiStepViewModelData lumiStepViewModelData = viewModel as LumiStepViewModelData;
             if (lumiStepViewModelData == null)
             {
-                string format = string.Format(FeatureGenericStrings.Validator_IncorrectModelProvided, LiteralResolver.eq(36966));
-                throw new ArgumentException(format);
+                string message = string.Format(FeatureGenericStrings.Validator_IncorrectModelProvided, LiteralResolver.eq(36966));
+                throw new ArgumentException(message);
             }
             // An already invalid model is left as it is, so only the first failure is reported.
             if (!lumiStepViewModelData.IsValid)
