@@ -28,12 +28,12 @@ internal class DynadimScriptHandler : LumiStepScript
         return new List<ushort> { (ushort)ConstantLookup.et(8) };
     }
 
-    protected override void ApplyEnabledNode(NetworkNode node)
+    protected override void ReadEnabledState(NetworkNode node)
     {
         ReadMemoryBank((ushort)ConstantLookup.et(9), (byte)ConstantLookup.et(10), 0x01, (m) => OnEnabledRead(m), node);
     }
 
-    protected override void ApplySceneNode(NetworkNode node)
+    protected override void ReadSceneSchedule(NetworkNode node)
     {
         // Reset the counters and the scene list so a new read does not mix with results from an
         // earlier one.

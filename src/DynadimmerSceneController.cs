@@ -21,7 +21,7 @@ class DynadimmerSceneController : SceneScheduleFeature
   }, node);
         this.LockMemoryBank((ushort)ConstantLookup.et(26), node);
     }
-    protected override void ApplyEnabledNode(NetworkNode node)
+    protected override void ReadEnabledState(NetworkNode node)
     {
         this.ReadMemoryBank((ushort)ConstantLookup.et(26), (byte)ConstantLookup.et(3), (byte)ConstantLookup.et(0), new Action<CommunicationMessage>(this.OnEnabledRead), node);
     }

@@ -19,12 +19,12 @@ internal abstract class LumiStepScript : FeatureScript
 
     public void RefreshEnabledFeature(NetworkNode node)
     {
-        this.ApplyEnabledNode(node);
+        this.ReadEnabledState(node);
     }
 
     public void RefreshScenesFeature(NetworkNode node)
     {
-        this.ApplySceneNode(node);
+        this.ReadSceneSchedule(node);
     }
 
     public void SetEnabledState(bool enabled, NetworkNode node)
@@ -40,12 +40,12 @@ internal abstract class LumiStepScript : FeatureScript
     /// <summary>
     /// Reads the enabled state from the device.
     /// </summary>
-    protected abstract void ApplyEnabledNode(NetworkNode node);
+    protected abstract void ReadEnabledState(NetworkNode node);
 
     /// <summary>
     /// Reads the scenes from the device.
     /// </summary>
-    protected abstract void ApplySceneNode(NetworkNode node);
+    protected abstract void ReadSceneSchedule(NetworkNode node);
 
     /// <summary>
     /// Writes the enabled state to the device.

@@ -41,7 +41,7 @@ internal class SceneScheduleFeature : DynadimScriptHandler
     /// Resets the read state and starts reading the scenes from the device.
     /// </summary>
     /// <param name="node">The node of the device.</param>
-    protected override void ApplySceneNode(NetworkNode node)
+    protected override void ReadSceneSchedule(NetworkNode node)
     {
         // Counters and the collection are reset before a new read. Otherwise responses from this
         // read would be compared against stale totals or appended to old scenes.
